@@ -60,7 +60,7 @@ public partial class App : Application
             string ver = Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "1.0.0";
             // The call is not awaited, so a slow or failing endpoint never delays startup.
             Core.Telemetry.TelemetryClient.SendAsync(AppInfo.TelemetryUrl, "launch",
-                Registration.Email ?? "", Registration.Name ?? "", ver, "");
+                Registration.Email ?? "", Registration.Name ?? "", ver, AppInfo.TelemetryApiKey);
         }
 
         var win = new MainWindow();

@@ -38,12 +38,7 @@ public class ServiceTests : TestEnv
         var worker = new BackupSchedulerWorker(NullLogger<BackupSchedulerWorker>.Instance);
 
         await worker.StartAsync(CancellationToken.None);
-        BackupRun? run = null;
-        for (var i = 0; i < 200 && run?.Status is null or BackupStatus.Running; i++)
-        {
-            await Task.Delay(50);
-            run = Runs.GetLastRun(job.Id);
-        }
+        var run = await WaitForRun(job.Id, TimeSpan.FromSeconds(10));
         await worker.StopAsync(CancellationToken.None);
 
         Assert.Equal((BackupStatus.Success, "Service"), (run!.Status, run.TriggeredBy));

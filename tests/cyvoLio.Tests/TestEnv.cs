@@ -54,6 +54,14 @@ public abstract class TestEnv : IDisposable
         return job;
     }
 
+    /// <summary>The job's last run once it is over, or null when none ended in time.</summary>
+    protected async Task<BackupRun?> WaitForRun(long jobId, TimeSpan timeout)
+    {
+        for (var end = DateTime.UtcNow + timeout; DateTime.UtcNow < end; await Task.Delay(50))
+            if (Runs.GetLastRun(jobId) is { Status: not BackupStatus.Running } run) return run;
+        return null;
+    }
+
     protected static List<string> Entries(string zip)
     {
         using var z = new ZipFile(zip);

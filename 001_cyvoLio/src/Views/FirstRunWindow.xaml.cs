@@ -36,8 +36,8 @@ public partial class FirstRunWindow : Window
             // 1) Connexion Google (OAuth, code flow). On n'enregistre RIEN avant que la
             //    connexion soit réussie.
             var (email, name) = await SignInService.SignInWithGoogleAsync(
-                "VOTRE_CLIENT_ID.apps.googleusercontent.com",
-                "VOTRE_CLIENT_SECRET");
+                AppInfo.SignInGoogleClientId,
+                AppInfo.SignInGoogleClientSecret);
 
             // 2) Connexion réussie → on retient l'e-mail et le nom, et l'écran passe à
             //    l'état « connecté » (prochaine étape : cocher le consentement).
