@@ -1,5 +1,7 @@
 using cyvoLio.Core.Data;
+using cyvoLio.Core.GoogleDrive;
 using cyvoLio.Core.Models;
+using cyvoLio.Core.Nextcloud;
 using cyvoLio.Service;
 using cyvoLio.ViewModels;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -86,6 +88,18 @@ public class ViewModelTests : TestEnv
         Assert.Equal((true, true), (byDefault.UsePassword, byDefault.UseDefaultPassword));
         _main.SaveDefaultPassword("");
         Assert.False(new SettingsRepository().HasDefaultPassword());
+    }
+
+    [Fact]
+    public void CloudStatus_FollowsTheStoredConfiguration()
+    {
+        _main.RefreshCloudStatus();
+        Assert.Equal(("Non configuré (ID client et secret requis).", "Non configuré."), (_main.GoogleDriveStatus, _main.NextcloudStatus));
+
+        GoogleDriveBackup.SaveClientConfig("id", "secret");
+        NextcloudBackup.SaveConfig("http://127.0.0.1:8080/", "alice", "pw", false);
+        _main.RefreshCloudStatus();
+        Assert.Equal(("Non connecté.", "Configuré : alice sur http://127.0.0.1:8080"), (_main.GoogleDriveStatus, _main.NextcloudStatus));
     }
 
     [Fact]
