@@ -54,13 +54,19 @@ public class BackupTests : TestEnv
         var third = _runner.Run(job, "Manual");
         var files = Directory.GetFiles(Dest).Length;
         var fourth = _runner.Run(job, "Manual");
+        Assert.Equal(files, Directory.GetFiles(Dest).Length);
+        // A changed file that can't be opened is skipped, and still taken by the next run.
+        Write(Path.Combine(src, "a.txt"), "locked");
+        using (new FileStream(Path.Combine(src, "a.txt"), FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.Contains("Fichier ignoré « a.txt »", _runner.Run(job, "Manual").ErrorMessage);
+        var sixth = _runner.Run(job, "Manual");
 
         Assert.EndsWith("_incr.zip", second.ZipPath);
         Assert.Equal(["src/a.txt"], Entries(second.ZipPath!));
         Assert.Equal(["src/b.txt"], Entries(third.ZipPath!));
         Assert.Equal(BackupStatus.Success, fourth.Status);
         Assert.StartsWith("Aucun changement", fourth.ErrorMessage);
-        Assert.Equal(files, Directory.GetFiles(Dest).Length);
+        Assert.Equal(["src/a.txt"], Entries(sixth.ZipPath!));
     }
 
     [Fact]

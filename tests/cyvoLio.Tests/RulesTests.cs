@@ -20,6 +20,7 @@ public class RulesTests
         Assert.True(Excluded("Logs/**", "Logs/old/a.log"));
         Assert.True(Excluded("**/*.tmp", "a.tmp"));
         Assert.True(Excluded("**/*.tmp", "x/y/a.TMP"));
+        Assert.False(Excluded("**/cache.db", "mycache.db"));
         Assert.True(Excluded("v?.txt", "v1.txt"));
         Assert.False(Excluded("v?.txt", "v12.txt"));
         Assert.False(Excluded("a?b", "a/b"));

@@ -204,6 +204,8 @@ public sealed class BackupEngine
                     {
                         warnings.Add($"Fichier ignoré « {rel} » : {ex.Message}");
                         skipped++;
+                        // Left out of the manifests, so the next run takes it again.
+                        current.Remove(rel);
                         continue;
                     }
                     using (source_)

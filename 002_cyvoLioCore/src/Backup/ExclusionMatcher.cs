@@ -79,9 +79,10 @@ public sealed class ExclusionMatcher
                 case '*':
                     if (i + 1 < glob.Length && glob[i + 1] == '*')
                     {
-                        sb.Append(".*");
                         i++;
-                        if (i + 1 < glob.Length && glob[i + 1] == '/') i++;
+                        // "**/" stands for whole folders: "**/a.txt" matches "x/a.txt", not "xa.txt".
+                        if (i + 1 < glob.Length && glob[i + 1] == '/') { sb.Append("(?:.*/)?"); i++; }
+                        else sb.Append(".*");
                     }
                     else
                     {
