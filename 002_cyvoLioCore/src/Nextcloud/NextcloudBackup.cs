@@ -78,7 +78,8 @@ public static class NextcloudBackup
         if (rel.Length > 0)
             await EnsureFoldersAsync(http, root, rel, ct);
 
-        var relPath = rel.Length > 0 ? rel + "/" : "";
+        // Escaped part by part, like the folders created above.
+        var relPath = string.Concat(rel.Split('/', StringSplitOptions.RemoveEmptyEntries).Select(p => Uri.EscapeDataString(p) + "/"));
         var target = new Uri(root, relPath + Uri.EscapeDataString(Path.GetFileName(zipPath)));
 
         using var content = new StreamContent(File.OpenRead(zipPath));

@@ -44,7 +44,8 @@ public static class ScheduleCalculator
                 return null;
 
             case ScheduleType.Interval:
-                var due = (lastRunLocal ?? nowLocal).AddMinutes(Math.Max(1, job.IntervalMinutes));
+                // Never run → due now, as IsDue says.
+                var due = lastRunLocal?.AddMinutes(Math.Max(1, job.IntervalMinutes)) ?? nowLocal;
                 return due < nowLocal ? nowLocal : due;
 
             default:

@@ -96,7 +96,8 @@ public static class ServiceControl
         AppPaths.EnsureDirectories();
         GrantUsersAccess(AppPaths.DataDirectory);
 
-        var create = RunSc("create", ServiceName, "binPath=", exePath, "start=", "auto", "DisplayName=", DisplayName);
+        // Quoted, so that a path with spaces names this executable only.
+        var create = RunSc("create", ServiceName, "binPath=", $"\"{exePath}\"", "start=", "auto", "DisplayName=", DisplayName);
         if (!create.ok)
             return (false, $"Échec de la création du service :\n{create.output}");
 
