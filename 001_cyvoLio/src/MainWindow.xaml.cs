@@ -157,7 +157,7 @@ public partial class MainWindow : Window
                 Verb = "runas",
                 Arguments = verb,
             };
-            var p = Process.Start(psi);
+            using var p = Process.Start(psi);
             if (p != null) await p.WaitForExitAsync();
         }
         catch (System.ComponentModel.Win32Exception) { /* UAC refused */ }
