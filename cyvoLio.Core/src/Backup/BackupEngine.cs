@@ -95,8 +95,8 @@ public sealed class BackupEngine
 
         // Sélection des fichiers à sauvegarder selon le mode.
         var manifestRepo = new ManifestRepository();
-        FileManifest? full = manifestRepo.Get(job.Id, "full");
-        FileManifest? last = manifestRepo.Get(job.Id, "last");
+        FileManifest? full = manifestRepo.Get(job.Id, ManifestRepository.KindFull);
+        FileManifest? last = manifestRepo.Get(job.Id, ManifestRepository.KindLast);
 
         BackupMode effective;
         if (job.BackupMode == BackupMode.Full)
@@ -193,12 +193,12 @@ public sealed class BackupEngine
                 foreach (var (abs, rel) in toBackup)
                 {
                     ct.ThrowIfCancellationRequested();
-                    FileStream source_;
+                    FileStream input;
                     try
                     {
                         // The share mode lets other processes keep writing to or deleting a file
                         // while it is read. Such a file may be archived mid-change.
-                        source_ = new FileStream(abs, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+                        input = new FileStream(abs, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
                     }
                     catch (Exception ex)
                     {
@@ -208,19 +208,19 @@ public sealed class BackupEngine
                         current.Remove(rel);
                         continue;
                     }
-                    using (source_)
+                    using (input)
                     {
                         var entry = new ZipEntry(ZipEntry.CleanName(safeFolder + "/" + rel.Replace('\\', '/')))
                         {
                             DateTime = SafeLastWrite(abs),
-                            Size = source_.Length,
+                            Size = input.Length,
                             IsUnicodeText = true
                         };
                         // SharpZipLib applies AES per entry, so each file entry sets the key size.
                         if (useAes) entry.AESKeySize = 256;
                         zip.PutNextEntry(entry);
                         int read;
-                        while ((read = source_.Read(buffer, 0, buffer.Length)) > 0)
+                        while ((read = input.Read(buffer, 0, buffer.Length)) > 0)
                         {
                             ct.ThrowIfCancellationRequested();
                             zip.Write(buffer, 0, read);
@@ -258,11 +258,11 @@ public sealed class BackupEngine
             // "last" always gets the complete current state and not only the changed files.
             // Incremental runs then compare against the previous run.
             var newManifest = new FileManifest { CreatedUtc = DateTime.UtcNow, Files = current };
-            manifestRepo.Save(job.Id, "last", newManifest);
+            manifestRepo.Save(job.Id, ManifestRepository.KindLast, newManifest);
             // After a forced full, the same state also becomes the "full" reference used by
             // differential runs.
             if (effective == BackupMode.Full)
-                manifestRepo.Save(job.Id, "full", newManifest);
+                manifestRepo.Save(job.Id, ManifestRepository.KindFull, newManifest);
         }
 
         // A retention error does not fail a backup that has already been written. It only becomes
