@@ -237,8 +237,8 @@ public sealed class BackupEngine
                 zip.Finish();
             }
 
-            // The FileStream is still open here because of the using declaration. The rename to
-            // the final name happens before it is released.
+            // Disposing the ZipOutputStream has closed the FileStream it wraps, so the finished
+            // file can be renamed to its final name.
             File.Move(tempPath, zipPath);
         }
         catch
