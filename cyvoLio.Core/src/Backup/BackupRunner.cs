@@ -53,9 +53,6 @@ public sealed class BackupRunner
             }
             else
             {
-                // Repeats the assignments made just above.
-                run.ZipPath = result.ZipPath;
-                run.SizeBytes = result.SizeBytes;
                 // Avertissements non bloquants (fichiers ignorés, rétention…).
                 run.ErrorMessage = BuildWarnings(result);
 
