@@ -1,5 +1,6 @@
 using cyvoLio.Core;
 using cyvoLio.Core.Data;
+using cyvoLio.Core.Service;
 using cyvoLio.Service;
 using Microsoft.Extensions.Hosting.WindowsServices;
 
@@ -23,7 +24,7 @@ var builder = Host.CreateApplicationBuilder(args);
 
 builder.Services.AddWindowsService(options =>
 {
-    options.ServiceName = "CyvoLioService";
+    options.ServiceName = ServiceControl.ServiceName;
 });
 
 builder.Logging.AddProvider(new FileLoggerProvider(Path.Combine(AppPaths.LogsDirectory, "service.log")));

@@ -23,8 +23,8 @@ public partial class AboutWindow : Window
         e.Handled = true;
     }
 
-    private void Visit_Click(object sender, RoutedEventArgs e) => OpenUrl("https://www.backupvendor.example");
-    private void Donate_Click(object sender, RoutedEventArgs e) => OpenUrl("https://www.backupvendor.example/don");
+    private void Visit_Click(object sender, RoutedEventArgs e) => OpenUrl(AppInfo.Website);
+    private void Donate_Click(object sender, RoutedEventArgs e) => OpenUrl(AppInfo.DonationUrl);
     private void Close_Click(object sender, RoutedEventArgs e) => Close();
 
     /// <summary>

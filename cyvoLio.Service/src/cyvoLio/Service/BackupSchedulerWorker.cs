@@ -34,7 +34,7 @@ public class BackupSchedulerWorker : BackgroundService
             {
                 // Floor of 5 seconds, so a zero or negative setting cannot turn the loop into a
                 // busy spin; it is re-read every pass so changes apply without a restart.
-                pollSeconds = Math.Max(5, _settings.GetInt("ServicePollSeconds", 30));
+                pollSeconds = Math.Max(5, _settings.GetInt(SettingsRepository.KeyServicePollSeconds, 30));
                 PollOnce(stoppingToken);
             }
             catch (OperationCanceledException)
