@@ -27,27 +27,27 @@ public static class Registration
     /// Every member reads and writes the settings store directly; nothing is cached, so values
     /// reflect the store at each call.
     /// </summary>
-    private static readonly SettingsRepository S = new();
+    private static readonly SettingsRepository Settings = new();
 
     /// <summary>Compte connecté + consentement à jour ⇒ pas de ré-identification nécessaire.</summary>
     public static bool IsRegistered()
     {
         // Both an e-mail and a consent recorded at the current version are required; an older
         // consent counts as not registered.
-        return !string.IsNullOrEmpty(S.Get(KeyEmail)) && S.Get(KeyConsent) == CurrentConsentVersion;
+        return !string.IsNullOrEmpty(Settings.Get(KeyEmail)) && Settings.Get(KeyConsent) == CurrentConsentVersion;
     }
 
-    public static string? Email => S.Get(KeyEmail);
-    public static string? Name => S.Get(KeyName);
+    public static string? Email => Settings.Get(KeyEmail);
+    public static string? Name => Settings.Get(KeyName);
 
     /// <summary>Identifiant d'installation stable pour ce poste.</summary>
     public static string InstallId()
     {
-        var v = S.Get(KeyInstallId);
+        var v = Settings.Get(KeyInstallId);
         if (string.IsNullOrEmpty(v))
         {
             v = Guid.NewGuid().ToString("N");
-            S.Set(KeyInstallId, v);
+            Settings.Set(KeyInstallId, v);
         }
         return v;
     }
@@ -58,19 +58,19 @@ public static class Registration
     /// </summary>
     public static void Save(string email, string? name)
     {
-        S.Set(KeyEmail, email);
-        S.Set(KeyName, name ?? "");
-        S.Set(KeyConsent, CurrentConsentVersion);
-        S.Set(KeyConsentDate, DateTime.UtcNow.ToString("o"));
+        Settings.Set(KeyEmail, email);
+        Settings.Set(KeyName, name ?? "");
+        Settings.Set(KeyConsent, CurrentConsentVersion);
+        Settings.Set(KeyConsentDate, DateTime.UtcNow.ToString("o"));
     }
 
     /// <summary>Retrait du consentement (déconnexion).</summary>
     public static void Clear()
     {
-        S.Delete(KeyEmail);
-        S.Delete(KeyName);
-        S.Delete(KeyConsent);
-        S.Delete(KeyConsentDate);
+        Settings.Delete(KeyEmail);
+        Settings.Delete(KeyName);
+        Settings.Delete(KeyConsent);
+        Settings.Delete(KeyConsentDate);
     }
 }
 
